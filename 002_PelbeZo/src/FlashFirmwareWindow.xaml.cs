@@ -345,6 +345,20 @@ public partial class FlashFirmwareWindow : Window
         });
     }
 
+    /// <summary>
+    /// Returns the element itself when it is a T, else the first T among its visual descendants.
+    /// </summary>
+    private static T? FindVisualChild<T>(DependencyObject? parent) where T : DependencyObject
+    {
+        if (parent is T found) return found;
+        for (int i = 0; parent != null && i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = FindVisualChild<T>(System.Windows.Media.VisualTreeHelper.GetChild(parent, i));
+            if (child != null) return child;
+        }
+        return null;
+    }
+
     private void CancelButton_Click(object sender, RoutedEventArgs e)
     {
         // While flashing, this button reads Cancel and only requests cancellation; the window
