@@ -586,6 +586,8 @@ namespace ObriNo
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
                 
+                // Cancelling ends esptool itself, not only the wait for it
+                using var killOnCancel = cancellationToken.Register(() => { try { process.Kill(true); } catch { } });
                 await process.WaitForExitAsync(cancellationToken);
                 
                 if (process.ExitCode != 0)

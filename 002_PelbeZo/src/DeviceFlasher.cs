@@ -11,6 +11,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using ObriNo;
@@ -44,7 +45,7 @@ public class DeviceFlasher
 
     public event EventHandler<FlashProgress>? ProgressChanged;
 
-    private Process? _flashProcess;
+    private CancellationTokenSource? _flashCancellation;
     private string? _packedFirmwareData;
     private string? _tempDirectory;
 
@@ -438,7 +439,8 @@ public class DeviceFlasher
             // An empty chip type is passed as null, so FlashUtils receives no explicit chip.
             string? chipType = string.IsNullOrEmpty(_chipType) ? null : _chipType;
             // _tempDirectory is set here, because a failed extraction has already returned.
-            bool success = await utils.FlashEsp32Async(comPort, _tempDirectory, chipType);
+            _flashCancellation = new CancellationTokenSource();
+            bool success = await utils.FlashEsp32Async(comPort, _tempDirectory, chipType, _flashCancellation.Token);
 
             if (success)
             {
@@ -517,9 +519,10 @@ public class DeviceFlasher
 
     public void CancelFlash()
     {
-        if (_flashProcess != null && !_flashProcess.HasExited)
+        if (_flashCancellation != null && !_flashCancellation.IsCancellationRequested)
         {
-            _flashProcess.Kill();
+            // FlashUtils ends the running esptool process when its token is cancelled.
+            _flashCancellation.Cancel();
             ProgressChanged?.Invoke(this, new FlashProgress
             {
                 IsError = true,
