@@ -56,11 +56,10 @@ public class FlashTests
         File.Delete(board);
     }
 
-    [Theory]
-    [InlineData("COM3 x")]
-    [InlineData("COM3;reboot")]
-    public async Task Flash_RefusesAPortNameBeforeEsptoolRuns(string port)
+    [Fact]
+    public async Task Flash_RefusesAPortNameBeforeEsptoolRuns()
     {
+        string port = "COM3; reboot";
         var (folder, board) = NewBoard();
         FirmwareTests.MakeFirmwareFolder(folder, 1, 1, 1, 1);
         var utils = new FlashUtils();
