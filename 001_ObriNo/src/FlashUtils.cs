@@ -30,6 +30,9 @@ namespace ObriNo
         
         private static readonly System.Net.Http.HttpClient _httpClient = new System.Net.Http.HttpClient();
         
+        // Chip that esptool reported detecting in its last run
+        private string? _detectedChip;
+        
         public event EventHandler<string>? ProgressUpdated;
         public event EventHandler<int>? PercentageUpdated;
         
@@ -226,7 +229,7 @@ namespace ObriNo
         {
             try
             {
-                var response = await _httpClient.GetAsync(url, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
+                using var response = await _httpClient.GetAsync(url, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
                 response.EnsureSuccessStatusCode();
                 
                 using (var fileStream = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None))
@@ -301,9 +304,15 @@ namespace ObriNo
                     if (!string.IsNullOrEmpty(e.Data))
                         OnProgressUpdated(e.Data);
                 };
+                process.ErrorDataReceived += (s, e) =>
+                {
+                    if (!string.IsNullOrEmpty(e.Data))
+                        OnProgressUpdated(e.Data);
+                };
                 
                 process.Start();
                 process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
                 await process.WaitForExitAsync();
                 
                 return process.ExitCode == 0;
@@ -345,9 +354,17 @@ namespace ObriNo
                         OnProgressUpdated(e.Data);
                     }
                 };
+                process.ErrorDataReceived += (sender, e) =>
+                {
+                    if (!string.IsNullOrEmpty(e.Data))
+                    {
+                        OnProgressUpdated(e.Data);
+                    }
+                };
                 
                 process.Start();
                 process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
                 await process.WaitForExitAsync();
                 
                 return process.ExitCode == 0;
@@ -479,7 +496,7 @@ namespace ObriNo
                 }
                 
                 // Use "auto" for chip type by default to let esptool detect it
-                string chipArg = string.IsNullOrWhiteSpace(chipType) ? "auto" : chipType;
+                string chipArg = string.IsNullOrWhiteSpace(chipType) ? "auto" : chipType.ToLower().Replace("-", "");
                 OnProgressUpdated($"Chip type: {chipArg}");
                 
                 // Only plain chip and port names may be passed on to esptool
@@ -494,12 +511,19 @@ namespace ObriNo
                 OnProgressUpdated("Erasing flash...");
                 OnPercentageUpdated(10);
                 
+                _detectedChip = null;
                 var eraseCommand = $"--chip {chipArg} -p {comPort} erase_flash";
                 var eraseResult = await ExecuteEsptoolCommandAsync(eraseCommand, cancellationToken);
                 
                 if (!eraseResult)
                 {
                     return false;
+                }
+                
+                // With auto-detection, the chip esptool found decides the bootloader address as above
+                if (chipArg == "auto" && Regex.IsMatch(_detectedChip ?? "", "^ESP32-(C3|S3|C6)$"))
+                {
+                    bootloaderAddress = "0x0000";
                 }
                 
                 // Then write firmware components
@@ -538,7 +562,7 @@ namespace ObriNo
             try
             {
                 var pythonExe = GetPythonExecutable();
-                var process = new Process
+                using var process = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -560,6 +584,9 @@ namespace ObriNo
                     {
                         outputBuilder.AppendLine(e.Data);
                         OnProgressUpdated(e.Data);
+                        
+                        var chip = Regex.Match(e.Data, @"(?:Detecting chip type\.\.\.|Chip is|Chip type:)\s*(ESP32[-\w]*)");
+                        if (chip.Success) _detectedChip = chip.Groups[1].Value;
                         
                         // Parse progress percentage if available
                         if (e.Data.Contains("%"))

@@ -8,11 +8,11 @@ namespace ObriNo
         public static void CopyDirectory(string sourceDir, string destDir, bool overwrite)
         {
             foreach (string dirPath in Directory.GetDirectories(sourceDir, "*", SearchOption.AllDirectories))
-                Directory.CreateDirectory(dirPath.Replace(sourceDir, destDir));
+                Directory.CreateDirectory(Path.Combine(destDir, Path.GetRelativePath(sourceDir, dirPath)));
 
             foreach (string newPath in Directory.GetFiles(sourceDir, "*", SearchOption.AllDirectories))
             {
-                string targetPath = newPath.Replace(sourceDir, destDir);
+                string targetPath = Path.Combine(destDir, Path.GetRelativePath(sourceDir, newPath));
                 string? targetDir = Path.GetDirectoryName(targetPath);
                 
                 if (!string.IsNullOrEmpty(targetDir))

@@ -190,6 +190,9 @@ namespace ObriNo
                         else
                             wpfButton = Enum.Parse(messageBoxButtonType, "OK");
                         break;
+                    case 3 when buttons.Any(b => b.Result == DialogResult.Yes):
+                        wpfButton = Enum.Parse(messageBoxButtonType, "YesNoCancel");
+                        break;
                     default:
                         wpfButton = Enum.Parse(messageBoxButtonType, "OK");
                         break;
@@ -362,15 +365,16 @@ namespace ObriNo
         {
 
             // Console doesn't have real dialogs, so we simulate with numbered choices
+            int width = Math.Max(title.Length, message.Split('\n').Max(l => l.Length));
             Console.WriteLine();
-            Console.WriteLine("┌" + new string('─', Math.Max(title.Length, message.Length) + 4) + "┐");
-            Console.WriteLine($"│ {GetIconChar(icon)} {title.PadRight(Math.Max(title.Length, message.Length) + 1)}│");
-            Console.WriteLine("├" + new string('─', Math.Max(title.Length, message.Length) + 4) + "┤");
+            Console.WriteLine("┌" + new string('─', width + 4) + "┐");
+            Console.WriteLine($"│ {GetIconChar(icon)} {title.PadRight(width + 1)}│");
+            Console.WriteLine("├" + new string('─', width + 4) + "┤");
             foreach (var line in message.Split('\n'))
             {
-                Console.WriteLine("│  " + line.PadRight(Math.Max(title.Length, message.Length) + 2) + "│");
+                Console.WriteLine("│  " + line.PadRight(width + 2) + "│");
             }
-            Console.WriteLine("└" + new string('─', Math.Max(title.Length, message.Length) + 4) + "┘");
+            Console.WriteLine("└" + new string('─', width + 4) + "┘");
             Console.WriteLine();
 
             for (int i = 0; i < buttons.Length; i++)
@@ -400,6 +404,12 @@ namespace ObriNo
                     var defaultButton = buttons.FirstOrDefault(b => b.IsDefault);
                     if (defaultButton != null)
                         return defaultButton.Result;
+                }
+
+                // Input has ended and no button can be chosen any more
+                if (input == null)
+                {
+                    return DialogResult.None;
                 }
 
                 Console.Write($"Invalid choice. Please select 1-{buttons.Length}: ");

@@ -8,6 +8,7 @@ namespace ObriNo
     {
         private const int LOGON32_LOGON_INTERACTIVE = 2;
         private const int LOGON32_PROVIDER_DEFAULT = 0;
+        private const int ERROR_LOGON_FAILURE = 1326;
  
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern bool LogonUser(string lpszUsername, string lpszDomain, string lpszPassword, int dwLogonType, int dwLogonProvider, out IntPtr phToken);
@@ -17,7 +18,7 @@ namespace ObriNo
  
         public static bool IsCurrentUserPasswordSet()
         {
-            WindowsIdentity? identity = WindowsIdentity.GetCurrent();
+            using WindowsIdentity? identity = WindowsIdentity.GetCurrent();
             if (identity == null) return false;
 
             string[] split = identity.Name.Split('\\');
@@ -29,8 +30,10 @@ namespace ObriNo
             {
                 // Try logging in with an empty password.
                 // If it succeeds (returns true), the user has NO password.
-                // If it fails (returns false), the user HAS a password.
-                bool hasNoPassword = LogonUser(username, domain, "", LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out token);
+                // If it is refused as a wrong password (ERROR_LOGON_FAILURE), the user HAS a password.
+                // Any other refusal, such as the restriction of blank passwords to the console, shows none.
+                bool hasNoPassword = LogonUser(username, domain, "", LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out token)
+                    || Marshal.GetLastWin32Error() != ERROR_LOGON_FAILURE;
                 return !hasNoPassword; 
             }
             finally

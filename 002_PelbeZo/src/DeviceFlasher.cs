@@ -82,13 +82,13 @@ public class DeviceFlasher
                 CreateNoWindow = true
             };
 
-            var process = new Process { StartInfo = startInfo };
+            using var process = new Process { StartInfo = startInfo };
             process.Start();
-            process.WaitForExit(5000);
+            if (!process.WaitForExit(5000)) process.Kill();
 
             // A nonzero exit code returns false here without trying python3. The fallback runs
             // only when this block throws, for example when no python executable can be started,
-            // or when ExitCode is read before the process has ended.
+            // or when ExitCode is read before the timed-out, killed process has ended.
             return process.ExitCode == 0;
         }
         catch
@@ -106,9 +106,9 @@ public class DeviceFlasher
                     CreateNoWindow = true
                 };
 
-                var process = new Process { StartInfo = startInfo };
+                using var process = new Process { StartInfo = startInfo };
                 process.Start();
-                process.WaitForExit(5000);
+                if (!process.WaitForExit(5000)) process.Kill();
 
                 return process.ExitCode == 0;
             }
@@ -248,11 +248,24 @@ public class DeviceFlasher
                     });
                 }
             };
+            // Standard error is read as well, so that pip never blocks on a full pipe.
+            process.ErrorDataReceived += (s, e) =>
+            {
+                if (!string.IsNullOrEmpty(e.Data))
+                {
+                    ProgressChanged?.Invoke(this, new FlashProgress
+                    {
+                        StatusMessage = e.Data,
+                        ProgressPercentage = 50
+                    });
+                }
+            };
 
             process.Start();
             // BeginOutputReadLine must come after Start; until it is called, the handler above
             // receives nothing.
             process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             await process.WaitForExitAsync();
 
             // Success is judged only by pip's exit code.

@@ -1,6 +1,7 @@
 # Stand-in for esptool and an ESP32 board (see README). The port names a file that stands for the
-# board's 4 MiB flash; a port that does not exist fails as an unplugged board does. Writing takes
-# as long as the baud rate would on a serial line.
+# board's 4 MiB flash, and the file <port>.chip names its chip type (ESP32 when it is absent); a
+# port that does not exist fails as an unplugged board does. Writing takes as long as the baud rate
+# would on a serial line.
 import argparse, os, sys, time
 from esptool import __version__
 
@@ -12,6 +13,14 @@ def open_board(port):
     if not port or not os.path.isfile(port):
         sys.exit(f"A fatal error occurred: Could not open {port}, the port doesn't exist")
     return open(port, "r+b")
+
+
+def board_chip(port):
+    try:
+        with open(port + ".chip") as f:
+            return f.read().strip()
+    except OSError:
+        return "ESP32"
 
 
 def erase_flash(args):
@@ -64,6 +73,8 @@ def main():
         return
     print(f"esptool v{__version__}")
     print(f"Connecting to {args.chip} on {args.port}...")
+    if args.chip == "auto":
+        print(f"Detecting chip type... {board_chip(args.port)}")
     {"erase_flash": erase_flash, "write_flash": write_flash}[args.command](args)
 
 

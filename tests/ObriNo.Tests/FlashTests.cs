@@ -32,13 +32,15 @@ public class FlashTests
     }
 
     [Theory]
-    [InlineData(null, 0x1000)]
-    [InlineData("esp32c3", 0x0)]
-    [InlineData("esp32s3", 0x0)]
-    [InlineData("esp32c6", 0x0)]
-    public async Task Flash_PutsEachFileAtItsAddress(string? chip, int bootloaderAddress)
+    [InlineData(null, null, 0x1000)]
+    [InlineData("esp32c3", null, 0x0)]
+    [InlineData("esp32s3", null, 0x0)]
+    [InlineData("esp32c6", null, 0x0)]
+    [InlineData(null, "ESP32-C3", 0x0)]
+    public async Task Flash_PutsEachFileAtItsAddress(string? chip, string? boardChip, int bootloaderAddress)
     {
         var (folder, board) = NewBoard();
+        if (boardChip != null) File.WriteAllText(board + ".chip", boardChip);
         var files = FirmwareTests.MakeFirmwareFolder(folder, 100, 3000, 200, 9000);
         var utils = new FlashUtils();
         var percentages = new List<int>();
@@ -54,6 +56,7 @@ public class FlashTests
         Assert.Equal(100, percentages.Last());
         Directory.Delete(folder, true);
         File.Delete(board);
+        File.Delete(board + ".chip");
     }
 
     [Fact]
