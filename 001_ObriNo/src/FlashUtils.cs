@@ -299,16 +299,13 @@ namespace ObriNo
                     }
                 };
                 
-                process.OutputDataReceived += (s, e) =>
+                DataReceivedEventHandler reportLine = (s, e) =>
                 {
                     if (!string.IsNullOrEmpty(e.Data))
                         OnProgressUpdated(e.Data);
                 };
-                process.ErrorDataReceived += (s, e) =>
-                {
-                    if (!string.IsNullOrEmpty(e.Data))
-                        OnProgressUpdated(e.Data);
-                };
+                process.OutputDataReceived += reportLine;
+                process.ErrorDataReceived += reportLine;
                 
                 process.Start();
                 process.BeginOutputReadLine();
@@ -347,20 +344,15 @@ namespace ObriNo
                     }
                 };
                 
-                process.OutputDataReceived += (sender, e) =>
+                DataReceivedEventHandler reportLine = (sender, e) =>
                 {
                     if (!string.IsNullOrEmpty(e.Data))
                     {
                         OnProgressUpdated(e.Data);
                     }
                 };
-                process.ErrorDataReceived += (sender, e) =>
-                {
-                    if (!string.IsNullOrEmpty(e.Data))
-                    {
-                        OnProgressUpdated(e.Data);
-                    }
-                };
+                process.OutputDataReceived += reportLine;
+                process.ErrorDataReceived += reportLine;
                 
                 process.Start();
                 process.BeginOutputReadLine();

@@ -236,11 +236,11 @@ public class DeviceFlasher
             var process = new Process { StartInfo = psi };
             // OutputDataReceived is raised on a thread-pool thread, so ProgressChanged fires off
             // the UI thread here.
-            process.OutputDataReceived += (s, e) =>
+            DataReceivedEventHandler reportLine = (s, e) =>
             {
                 if (!string.IsNullOrEmpty(e.Data))
                 {
-                    // Each non-empty stdout line becomes a status event with a fixed 50 percent.
+                    // Each non-empty stdout or stderr line becomes a status event with a fixed 50 percent.
                     ProgressChanged?.Invoke(this, new FlashProgress
                     {
                         StatusMessage = e.Data,
@@ -248,18 +248,9 @@ public class DeviceFlasher
                     });
                 }
             };
+            process.OutputDataReceived += reportLine;
             // Standard error is read as well, so that pip never blocks on a full pipe.
-            process.ErrorDataReceived += (s, e) =>
-            {
-                if (!string.IsNullOrEmpty(e.Data))
-                {
-                    ProgressChanged?.Invoke(this, new FlashProgress
-                    {
-                        StatusMessage = e.Data,
-                        ProgressPercentage = 50
-                    });
-                }
-            };
+            process.ErrorDataReceived += reportLine;
 
             process.Start();
             // BeginOutputReadLine must come after Start; until it is called, the handler above
