@@ -1,7 +1,7 @@
 # Stand-in for esptool and an ESP32 board (see README). The port names a file that stands for the
 # board's 4 MiB flash, and the file <port>.chip names its chip type (ESP32 when it is absent); a
-# port that does not exist fails as an unplugged board does. Writing takes as long as the baud rate
-# would on a serial line.
+# port that does not exist fails as an unplugged board does, and --chip takes only plain chip names
+# such as esp32c3. Writing takes as long as the baud rate would on a serial line.
 import argparse, os, sys, time
 from esptool import __version__
 
@@ -60,7 +60,8 @@ def write_flash(args):
 
 def main():
     parser = argparse.ArgumentParser(prog="esptool")
-    parser.add_argument("--chip", "-c", default="auto")
+    parser.add_argument("--chip", "-c", default="auto",
+                        choices=["auto", "esp32", "esp32s2", "esp32s3", "esp32c3", "esp32c6"])
     parser.add_argument("--port", "-p")
     parser.add_argument("--baud", "-b", type=int, default=115200)
     commands = parser.add_subparsers(dest="command", required=True)

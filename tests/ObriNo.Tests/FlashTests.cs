@@ -35,7 +35,7 @@ public class FlashTests
     [InlineData(null, null, 0x1000)]
     [InlineData("esp32c3", null, 0x0)]
     [InlineData("esp32s3", null, 0x0)]
-    [InlineData("esp32c6", null, 0x0)]
+    [InlineData("esp32-c6", null, 0x0)]
     [InlineData(null, "ESP32-C3", 0x0)]
     public async Task Flash_PutsEachFileAtItsAddress(string? chip, string? boardChip, int bootloaderAddress)
     {
