@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -567,14 +566,10 @@ namespace ObriNo
                     }
                 };
                 
-                var outputBuilder = new StringBuilder();
-                var errorBuilder = new StringBuilder();
-                
                 process.OutputDataReceived += (sender, e) =>
                 {
                     if (!string.IsNullOrEmpty(e.Data))
                     {
-                        outputBuilder.AppendLine(e.Data);
                         OnProgressUpdated(e.Data);
                         
                         var chip = Regex.Match(e.Data, @"(?:Detecting chip type\.\.\.|Chip is|Chip type:)\s*(ESP32[-\w]*)");
@@ -583,7 +578,7 @@ namespace ObriNo
                         // Parse progress percentage if available
                         if (e.Data.Contains("%"))
                         {
-                            var match = System.Text.RegularExpressions.Regex.Match(e.Data, @"(\d+)%");
+                            var match = Regex.Match(e.Data, @"(\d+)%");
                             if (match.Success && int.TryParse(match.Groups[1].Value, out int percent))
                             {
                                 OnPercentageUpdated(Math.Min(percent, 95)); // Cap at 95% until complete
@@ -596,7 +591,6 @@ namespace ObriNo
                 {
                     if (!string.IsNullOrEmpty(e.Data))
                     {
-                        errorBuilder.AppendLine(e.Data);
                         OnProgressUpdated(e.Data);
                     }
                 };

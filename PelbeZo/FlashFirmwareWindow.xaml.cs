@@ -185,7 +185,7 @@ public partial class FlashFirmwareWindow : Window
 
         // Confirm flash operation
         string chipInfo = string.IsNullOrEmpty(chipType) ? "auto-detect" : chipType;
-        var result2 = MessageBox.Show(
+        var confirmation = MessageBox.Show(
             $"This will flash the firmware to ESP32 ({chipInfo}) on {selectedPort}.\n\n" +
             "⚠️ WARNING: Make sure:\n" +
             "• The correct ESP32 device is connected\n" +
@@ -197,7 +197,7 @@ public partial class FlashFirmwareWindow : Window
             MessageBoxImage.Warning);
 
         // Any answer but Yes aborts before any state changes.
-        if (result2 != MessageBoxResult.Yes)
+        if (confirmation != MessageBoxResult.Yes)
             return;
 
         await FlashDeviceAsync(selectedPort);
